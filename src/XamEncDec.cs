@@ -257,6 +257,8 @@ namespace Plugin.XamarinFileEncryptorDecryptor
 
         public static async Task<string> DecryptFileAsString(bool isLocal, string path, string folderName, string fileName, string password)
         {
+            decryptedString = "";
+
             IFolder rootFolder;
             if (isLocal) rootFolder = FileSystem.Current.LocalStorage;
             else
