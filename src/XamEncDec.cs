@@ -43,15 +43,16 @@ namespace Plugin.XamarinFileEncryptorDecryptor
             }
 
             IFile file = await folder.GetFileAsync(fileName);
-            IFile newFile = await folder.CreateFileAsync(newFileName, PCLStorage.CreationCollisionOption.ReplaceExisting);
 
             if (File.Exists(file.Path))
             {
                 Stream stream = new FileStream(file.Path, FileMode.Open);
 
                 byte[] stream2ByteArray = ToByteArray(stream);
+                stream.Close();
 
                 byte[] encryptedByteArray = await EncryptByteArray(stream2ByteArray, password);
+                IFile newFile = await folder.CreateFileAsync(newFileName, PCLStorage.CreationCollisionOption.ReplaceExisting);
 
                 try
                 {
@@ -59,8 +60,6 @@ namespace Plugin.XamarinFileEncryptorDecryptor
                     isFileEncrypted = true;
 
                     if (deleteOriginalFile ) File.Delete(file.Path);
-
-                    stream.Close();
                 }
                 catch (Exception ex)
                 {
@@ -105,13 +104,12 @@ namespace Plugin.XamarinFileEncryptorDecryptor
                 Stream stream = new FileStream(file.Path, FileMode.Open);
 
                 byte[] stream2ByteArray = ToByteArray(stream);
+                stream.Close();
 
                 byte[] encryptedByteArray = await EncryptByteArray(stream2ByteArray, password);
                 encryptedString = Convert.ToBase64String(encryptedByteArray);
 
                 if (deleteOriginalFile ) File.Delete(file.Path);
-
-                stream.Close();
             }
 
             return encryptedString;
@@ -167,12 +165,11 @@ namespace Plugin.XamarinFileEncryptorDecryptor
                     folder = rootFolder;
                 }
 
-                IFile newFile = await folder.CreateFileAsync(newFileName, PCLStorage.CreationCollisionOption.ReplaceExisting);
-
                 Stream stream = assembly.GetManifestResourceStream(resourceName);
                 byte[] stream2ByteArray = ToByteArray(stream);
 
                 byte[] encryptedByteArray = await EncryptByteArray(stream2ByteArray, password);
+                IFile newFile = await folder.CreateFileAsync(newFileName, PCLStorage.CreationCollisionOption.ReplaceExisting);
 
                 File.WriteAllBytes(newFile.Path, encryptedByteArray);
                 isFileEncrypted = true;
@@ -238,10 +235,9 @@ namespace Plugin.XamarinFileEncryptorDecryptor
                     folder = rootFolder;
                 }
 
-                IFile newFile = await folder.CreateFileAsync(newFileName, PCLStorage.CreationCollisionOption.ReplaceExisting);
-
                 var getBackEncryptedByteArray = Convert.FromBase64String(encryptedString);
                 byte[] decryptedByteArray = await DecryptByteArray(getBackEncryptedByteArray, password);
+                IFile newFile = await folder.CreateFileAsync(newFileName, PCLStorage.CreationCollisionOption.ReplaceExisting);
 
                 File.WriteAllBytes(newFile.Path, decryptedByteArray);
                 isFileCreated = true;
@@ -288,12 +284,11 @@ namespace Plugin.XamarinFileEncryptorDecryptor
                 Stream stream = new FileStream(file.Path, FileMode.Open);
 
                 byte[] stream2ByteArray = ToByteArray(stream);
+                stream.Close();
                 var streamString = Convert.ToBase64String(stream2ByteArray);
 
                 var getBackEncryptedByteArray = Convert.FromBase64String(streamString);
                 byte[] decryptedByteArray = await DecryptByteArray(getBackEncryptedByteArray, password);
-
-                stream.Close();
 
                 Stream newStream = new MemoryStream(decryptedByteArray);
                 using (var reader = new StreamReader(newStream))
@@ -334,18 +329,17 @@ namespace Plugin.XamarinFileEncryptorDecryptor
             }
 
             IFile file = await folder.GetFileAsync(fileName);
-            IFile newFile = await folder.CreateFileAsync(newFileName, PCLStorage.CreationCollisionOption.ReplaceExisting);
 
             if (File.Exists(file.Path))
             {
                 Stream stream = new FileStream(file.Path, FileMode.Open);
                 byte[] stream2ByteArray = ToByteArray(stream);
+                stream.Close();
                 var streamString = Convert.ToBase64String(stream2ByteArray);
 
                 var getBackEncryptedByteArray = Convert.FromBase64String(streamString);
                 byte[] decryptedByteArray = await DecryptByteArray(getBackEncryptedByteArray, password);
-
-                stream.Close();
+                IFile newFile = await folder.CreateFileAsync(newFileName, PCLStorage.CreationCollisionOption.ReplaceExisting);
 
                 try
                 {
@@ -389,7 +383,7 @@ namespace Plugin.XamarinFileEncryptorDecryptor
             return DocumentsPath;
         }
 
-        public static async void CreateFolder( bool isLocal, string path, string folderName ) {
+        public static async Task CreateFolder( bool isLocal, string path, string folderName ) {
 
             decryptedString = "";
 
@@ -495,8 +489,11 @@ namespace Plugin.XamarinFileEncryptorDecryptor
             using (var aesProvider = new AesCryptoServiceProvider() { Padding = PaddingMode.None })
             using (var cryptoStream = new CryptoStream(mStream, aesProvider.CreateDecryptor(Key, IV), CryptoStreamMode.Read))
             {
-                cryptoStream.Read(encrypted, 0, length);
-                return mStream.ToArray().Take(length).ToArray();
+                byte[] decrypted = new byte[encrypted.Length];
+                int totalBytesRead = 0, bytesRead;
+                while (totalBytesRead < length && (bytesRead = cryptoStream.Read(decrypted, totalBytesRead, length - totalBytesRead)) > 0)
+                    totalBytesRead += bytesRead;
+                return decrypted.Take(length).ToArray();
             }
         }
 

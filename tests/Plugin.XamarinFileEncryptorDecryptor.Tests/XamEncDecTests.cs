@@ -109,9 +109,9 @@ namespace Plugin.XamarinFileEncryptorDecryptor.Tests
         }
 
         [Fact]
-        public void CreateFolderAndCreateFolder2MakeTheFolder()
+        public async Task CreateFolderAndCreateFolder2MakeTheFolder()
         {
-            XamEncDec.CreateFolder(false, tmp, "made");
+            await XamEncDec.CreateFolder(false, tmp, "made");
             Assert.True(Directory.Exists(Path.Combine(tmp, "made")));
 
             string name = Guid.NewGuid().ToString();
@@ -203,10 +203,14 @@ namespace Plugin.XamarinFileEncryptorDecryptor.Tests
             await XamEncDec.EncryptFileAsNewFile(false, false, tmp, "", Plain(), Password, "plain.enc");
             await XamEncDec.DecryptFileAsString(false, tmp, "", "plain.enc", Password);
 
-            Assert.False(await XamEncDec.EncryptFileAsNewFile(false, false, tmp, "", "none.txt", Password, "none.enc"));
-            Assert.False(await XamEncDec.DecryptFileAsNewFile(false, tmp, "", "none.txt", Password, "none.out"));
+            Assert.False(await XamEncDec.EncryptFileAsNewFile(false, false, tmp, "", "none.txt", Password, "plain.enc"));
+            Assert.False(await XamEncDec.DecryptFileAsNewFile(false, tmp, "", "none.txt", Password, "plain.txt"));
             Assert.Equal("", await XamEncDec.EncryptFileAsBase64String(false, false, tmp, "", "none.txt", Password));
             Assert.Equal("", await XamEncDec.DecryptFileAsString(false, tmp, "", "none.txt", Password));
+
+            // An existing new file stays as it was
+            Assert.Equal(Text, File.ReadAllText(Path.Combine(tmp, "plain.txt")));
+            Assert.Equal(Text, await XamEncDec.DecryptFileAsString(false, tmp, "", "plain.enc", Password));
         }
 
         [Fact]
@@ -216,15 +220,17 @@ namespace Plugin.XamarinFileEncryptorDecryptor.Tests
             Assert.NotEqual("", message);
             Assert.Throws<FormatException>(() => Convert.FromBase64String(message));
 
-            Assert.False(await XamEncDec.EncryptResourceFileAsNewFile(Resources, "none.txt", false, tmp, "", "res.enc", Password));
+            Assert.False(await XamEncDec.EncryptResourceFileAsNewFile(Resources, "none.txt", false, tmp, "", Plain(), Password));
             Assert.Equal(message, XamEncDec.encryptedString);
+            Assert.Equal(Text, File.ReadAllText(Path.Combine(tmp, "plain.txt")));
         }
 
         [Fact]
         public async Task InputThatIsNotBase64GivesFalseAndTheMessage()
         {
-            Assert.False(await XamEncDec.DecryptEncryptedStringAsNewFile(false, tmp, "", "not base64!", "out.txt", Password));
+            Assert.False(await XamEncDec.DecryptEncryptedStringAsNewFile(false, tmp, "", "not base64!", Plain(), Password));
             Assert.NotEqual("", XamEncDec.decryptedString);
+            Assert.Equal(Text, File.ReadAllText(Path.Combine(tmp, "plain.txt")));
         }
     }
 }
