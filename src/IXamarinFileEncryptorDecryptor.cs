@@ -1,7 +1,3 @@
-using PCLStorage;
-using System.Runtime.InteropServices.ComTypes;
-using System.Security.Cryptography;
-
 namespace Plugin.XamarinFileEncryptorDecryptor
 {
     /// <summary>
