@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Threading.Tasks;
 using PCLStorage;
 using System.Linq;
-using ValueTupleBytesBytes = System.ValueTuple<byte[], byte[]>;
 using System.Reflection;
 
 namespace Plugin.XamarinFileEncryptorDecryptor
@@ -497,14 +496,14 @@ namespace Plugin.XamarinFileEncryptorDecryptor
             }
         }
 
-        private static ValueTupleBytesBytes Shift(byte[] bytes, int size)
+        private static (byte[], byte[]) Shift(byte[] bytes, int size)
         {
-            var s1 = new byte[size];
-            var s2 = new byte[bytes.Length - size];
-            Array.Copy(bytes, 0, s1, 0, s1.Length);
-            Array.Copy(bytes, s1.Length, s2, 0, s2.Length);
+            var head = new byte[size];
+            var rest = new byte[bytes.Length - size];
+            Array.Copy(bytes, 0, head, 0, head.Length);
+            Array.Copy(bytes, head.Length, rest, 0, rest.Length);
 
-            return (s1, s2);
+            return (head, rest);
         }
 
         private static byte[] Prepend(byte[] bytes, byte[] bytesToPrepend)
