@@ -284,10 +284,7 @@ namespace Plugin.XamarinFileEncryptorDecryptor
 
                 byte[] stream2ByteArray = ToByteArray(stream);
                 stream.Close();
-                var streamString = Convert.ToBase64String(stream2ByteArray);
-
-                var getBackEncryptedByteArray = Convert.FromBase64String(streamString);
-                byte[] decryptedByteArray = await DecryptByteArray(getBackEncryptedByteArray, password);
+                byte[] decryptedByteArray = await DecryptByteArray(stream2ByteArray, password);
 
                 Stream newStream = new MemoryStream(decryptedByteArray);
                 using (var reader = new StreamReader(newStream))
@@ -334,10 +331,7 @@ namespace Plugin.XamarinFileEncryptorDecryptor
                 Stream stream = new FileStream(file.Path, FileMode.Open);
                 byte[] stream2ByteArray = ToByteArray(stream);
                 stream.Close();
-                var streamString = Convert.ToBase64String(stream2ByteArray);
-
-                var getBackEncryptedByteArray = Convert.FromBase64String(streamString);
-                byte[] decryptedByteArray = await DecryptByteArray(getBackEncryptedByteArray, password);
+                byte[] decryptedByteArray = await DecryptByteArray(stream2ByteArray, password);
                 IFile newFile = await folder.CreateFileAsync(newFileName, PCLStorage.CreationCollisionOption.ReplaceExisting);
 
                 try
@@ -357,11 +351,7 @@ namespace Plugin.XamarinFileEncryptorDecryptor
 
         public static string GetLocalPath()
         {
-            string LocalPath = "";
-
-            LocalPath = FileSystem.Current.LocalStorage.Path;
-
-            return LocalPath;
+            return FileSystem.Current.LocalStorage.Path;
         }
 
         public static string GetRoamingPath()
@@ -375,11 +365,7 @@ namespace Plugin.XamarinFileEncryptorDecryptor
 
         public static string GetDocumentsPath()
         {
-            string DocumentsPath = "";
-
-            DocumentsPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
-
-            return DocumentsPath;
+            return System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
         }
 
         public static async Task CreateFolder( bool isLocal, string path, string folderName ) {
@@ -465,8 +451,7 @@ namespace Plugin.XamarinFileEncryptorDecryptor
                 encrypted = mstream.ToArray();
             }
 
-            int messageLengthAs32Bits = Convert.ToInt32(byteArrayInput.Length);
-            byte[] messageLength = BitConverter.GetBytes(messageLengthAs32Bits);
+            byte[] messageLength = BitConverter.GetBytes(byteArrayInput.Length);
             encrypted = Prepend(encrypted, ivSeed);
             encrypted = Prepend(encrypted, messageLength);
 
